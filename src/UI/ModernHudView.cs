@@ -250,24 +250,7 @@ namespace ModernStatsHUD.UI
         /// </summary>
         private static string BuildHeader(Player player, CardInfo previewCard, string accHex)
         {
-            Color pColor = new Color(0.22f, 0.74f, 0.97f);
-            try
-            {
-                var skinColors = PlayerSkinBank.GetPlayerSkinColors(player.playerID);
-                if (skinColors != null && skinColors.color.a > 0.1f)
-                    pColor = skinColors.color;
-            }
-            catch { }
-
-            string name = $"PLAYER {player.playerID + 1}";
-            try
-            {
-                if (player.data.view != null && player.data.view.Owner != null && !string.IsNullOrEmpty(player.data.view.Owner.NickName))
-                    name = player.data.view.Owner.NickName;
-            }
-            catch { }
-
-            string header = $"<b><color={UIHelpers.ColorToHex(pColor)}>{name}</color></b>";
+            string header = $"<b><color={UIHelpers.ColorToHex(UIHelpers.GetPlayerColor(player))}>{UIHelpers.GetPlayerName(player)}</color></b>";
             if (previewCard != null)
                 header += $"\n<size=80%><color=#94A3B8>Preview:</color> <color={accHex}><b>{previewCard.cardName}</b></color></size>";
             return header;

@@ -368,28 +368,12 @@ namespace ModernStatsHUD.UI
                 card.Root.SetActive(true);
                 card.Rect.sizeDelta = new Vector2(width, height);
 
-                Color pColor = new Color(0.22f, 0.74f, 0.97f); // Default sky blue
-                try
-                {
-                    var skinColors = PlayerSkinBank.GetPlayerSkinColors(player.playerID);
-                    // The alpha check skips a near-transparent skin colour and keeps the default
-                    // blue.
-                    if (skinColors != null && skinColors.color.a > 0.1f)
-                        pColor = skinColors.color;
-                }
-                catch { }
+                Color pColor = UIHelpers.GetPlayerColor(player);
 
                 string pColorHex = UIHelpers.ColorToHex(pColor);
                 card.AccentBar.color = pColor;
 
-                // Get name
-                string name = $"PLAYER {player.playerID + 1}";
-                try
-                {
-                    if (player.data.view != null && player.data.view.Owner != null && !string.IsNullOrEmpty(player.data.view.Owner.NickName))
-                        name = player.data.view.Owner.NickName;
-                }
-                catch { }
+                string name = UIHelpers.GetPlayerName(player);
 
                 string selfTag = (localPlayer != null && player.playerID == localPlayer.playerID) ? " <color=#38BDF8>(YOU)</color>" : "";
                 int cardsCount = player.data.currentCards != null ? player.data.currentCards.Count : 0;

@@ -112,6 +112,35 @@ namespace ModernStatsHUD.UI
             return null;
         }
 
+        /// <summary>The player's skin colour, or sky blue when it cannot be read.</summary>
+        public static Color GetPlayerColor(Player player)
+        {
+            Color pColor = new Color(0.22f, 0.74f, 0.97f); // Default sky blue
+            try
+            {
+                var skinColors = PlayerSkinBank.GetPlayerSkinColors(player.playerID);
+                // The alpha check skips a near-transparent skin colour and keeps the default
+                // blue.
+                if (skinColors != null && skinColors.color.a > 0.1f)
+                    pColor = skinColors.color;
+            }
+            catch { }
+            return pColor;
+        }
+
+        /// <summary>The player's network nickname, else "PLAYER n".</summary>
+        public static string GetPlayerName(Player player)
+        {
+            string name = $"PLAYER {player.playerID + 1}";
+            try
+            {
+                if (player.data.view != null && player.data.view.Owner != null && !string.IsNullOrEmpty(player.data.view.Owner.NickName))
+                    name = player.data.view.Owner.NickName;
+            }
+            catch { }
+            return name;
+        }
+
         public static string ColorToHex(Color color)
         {
             // Color32 conversion clamps each channel to 0..255. The output is #RRGGBB with no
