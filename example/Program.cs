@@ -55,7 +55,7 @@ hovered.gameObject.AddComponent<CardVisuals>().isHovered = true;
 choice.spawnedCards.Add(hovered.gameObject);
 Engine.Step(0.06f);
 PrintScreen("3. Card-pick preview (hovering Glass Cannon)", ModernHudView.Instance.Canvas.gameObject);
-Console.WriteLine($"Local player after the preview: damage multiplier {localGun.damage:F2}, health {local.data.health:F0}/{local.data.maxHealth:F0}, bullets {localGun.numberOfProjectiles}");
+Console.WriteLine($"Local player after the preview: damage {ModernStatsHUD.Stats.PlayerStatsReader.ComputeDamage(localGun):F1}, health {local.data.health:F0}/{local.data.maxHealth:F0}, bullets {localGun.numberOfProjectiles}");
 choice.IsPicking = false;
 Engine.Step(0.06f);
 

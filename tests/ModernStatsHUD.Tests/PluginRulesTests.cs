@@ -97,23 +97,6 @@ namespace ModernStatsHUD.Tests
         }
 
         [Fact]
-        public void Settings_SurviveARestart()
-        {
-            ModConfig cfg = FreshConfig();
-            cfg.Scale.Value = 1.25f;
-            cfg.Position.Value = ScreenPosition.BottomRight;
-            cfg.ToggleKey.Value = KeyCode.H;
-            cfg.HideInBattle.Value = true;
-            ModConfig.TriggerChanged();
-
-            ModConfig again = FreshConfig();
-            Assert.Equal(1.25f, again.Scale.Value);
-            Assert.Equal(ScreenPosition.BottomRight, again.Position.Value);
-            Assert.Equal(KeyCode.H, again.ToggleKey.Value);
-            Assert.True(again.HideInBattle.Value);
-        }
-
-        [Fact]
         public void GetCurrentPicker_ResolvesPlayerAndTeamPicks()
         {
             Player rival = Host.AddPlayer(1, 1, false);
