@@ -54,8 +54,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
 
         public override int GetHashCode() => base.GetHashCode();
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -75,7 +73,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
