@@ -30,7 +30,7 @@ namespace ModernStatsHUD.Integrations
             {
                 // Chainloader.PluginInfos is keyed by plugin GUID, so this matches only that exact
                 // GUID string. Any failure reads as not loaded.
-                try { return Chainloader.PluginInfos.ContainsKey("com.modauthor.TooMuchHUD"); }
+                try { return Chainloader.PluginInfos.ContainsKey("com.examplemodder.TooMuchHUD"); }
                 catch { return false; }
             }
         }

@@ -97,6 +97,16 @@ namespace ModernStatsHUD.Tests
         }
 
         [Fact]
+        public void SettingsPage_ShowsAnIntegrationListedUnderItsDeclaredGuid()
+        {
+            Host.Load();
+            BepInEx.Bootstrap.Chainloader.PluginInfos["com.examplemodder.TooMuchHUD"] = new PluginInfo();
+            string page = Host.Screen(UnboundLib.Unbound.OpenMenu("Modern Stats HUD"));
+            Assert.Contains("TooMuchHUD: Active", page);
+            Assert.Contains("[ACTIVE] TooMuchHUD Connected", page);
+        }
+
+        [Fact]
         public void GetCurrentPicker_ResolvesPlayerAndTeamPicks()
         {
             Player rival = Host.AddPlayer(1, 1, false);
