@@ -204,6 +204,7 @@ namespace ModernStatsHUD.Stats
                 _customPreviewLabels.Clear();
             }
 
+            PlayerStatRawBackup rawBackup = null;
             try
             {
                 // === CAPTURE ORIGINALS ===
@@ -246,7 +247,7 @@ namespace ModernStatsHUD.Stats
                 // Captures raw field values before anything is mutated; the restore below writes
                 // them back, so every field touched in the apply phase must be covered by this
                 // backup or the preview leaks into the live player.
-                PlayerStatRawBackup rawBackup = PlayerStatRawBackup.Capture(player);
+                rawBackup = PlayerStatRawBackup.Capture(player);
 
                 // === APPLY CARD MODIFIERS (manual replication of ApplyCardStats' effects) ===
                 Gun cardGun = ResolveCardGun(card);
@@ -549,9 +550,10 @@ namespace ModernStatsHUD.Stats
             }
             catch (Exception e)
             {
-                // Any exception inside the try skips the restore step, so the player may keep
-                // partially applied card stats; the deltas gathered up to that point are still
-                // returned.
+                // An exception inside the try still writes the captured values back, so the player
+                // never keeps partially applied card stats; the deltas gathered up to that point
+                // are still returned.
+                rawBackup?.Apply(player);
                 Debug.LogWarning("[ModernStatsHUD] Error calculating card preview: " + e.Message);
             }
 

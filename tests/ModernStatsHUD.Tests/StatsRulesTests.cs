@@ -180,6 +180,22 @@ namespace ModernStatsHUD.Tests
             Assert.Same(bullet, player.data.weaponHandler.gun.projectiles[0].objectToSpawn);
         }
 
+        [Fact]
+        public void CalculateDeltas_RestoresThePlayerWhenTheCardFailsHalfway()
+        {
+            Player player = Host.AddPlayer(0, 0, true);
+            player.data.weaponHandler.gun.projectiles = new[] { new ProjectilesToSpawn { objectToSpawn = new GameObject("Bullet") } };
+            string before = State(player);
+            CardInfo card = Host.Card("Broken");
+            Gun gun = card.gameObject.AddComponent<Gun>();
+            gun.damage = 3f;
+            gun.projectiles = new ProjectilesToSpawn[] { null };
+
+            CardPreviewCalculator.CalculateDeltas(player, card);
+
+            Assert.Equal(before, State(player));
+        }
+
         private static string State(Player p)
         {
             var parts = new List<string> { $"{p.data.health}/{p.data.maxHealth}/{p.data.jumps}" };
