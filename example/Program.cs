@@ -20,6 +20,10 @@ if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true)
 var plugin = new GameObject("BepInEx_Manager").AddComponent<ModernStatsHUDPlugin>();
 Chainloader.PluginInfos[ModernStatsHUDPlugin.ModId] = new PluginInfo { Instance = plugin };
 Engine.Step(0.016f);
+Console.WriteLine();
+Console.WriteLine("== 1. Loaded ==");
+Console.WriteLine($"{ModernStatsHUDPlugin.ModName} {ModernStatsHUDPlugin.ModVersion}: config file {ModernStatsHUD.Configuration.ModConfig.Instance.ConfigFile.ConfigFilePath}");
+Console.WriteLine($"HUD view on '{ModernHudView.Instance.gameObject.name}', Tab overlay on '{ModernTabOverlay.Instance.gameObject.name}'");
 
 // 2. The game: a match with two players; the local one has changed stats and two cards.
 var game = new GameObject("Game");
