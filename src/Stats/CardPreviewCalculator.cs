@@ -428,8 +428,8 @@ namespace ModernStatsHUD.Stats
                             {
                                 string sLower = statName.ToLowerInvariant();
                                 // The match order matters: a name containing both "block" and
-                                // "damage" is treated as block cooldown, and "bullet speed" falls
-                                // into the last branch and is counted as Projectiles.
+                                // "damage" is treated as block cooldown, and a bullet line that
+                                // names speed or slow is read as that stat, not as Projectiles.
                                 if (sLower.Contains("block") && (sLower.Contains("cooldown") || sLower.Contains("cd") || sLower.Contains("recharge")))
                                 {
                                     if (!deltas.ContainsKey("BlockCD") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
@@ -500,9 +500,11 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("bullet") || sLower.Contains("projectile"))
                                 {
-                                    if (!deltas.ContainsKey("Projectiles") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    // Speed and slow stay fractions, as move speed does.
+                                    string key = sLower.Contains("speed") || sLower.Contains("spd") ? "BulletSPD" : sLower.Contains("slow") ? "Slow" : "Projectiles";
+                                    if (!deltas.ContainsKey(key) && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
-                                        deltas["Projectiles"] = val;
+                                        deltas[key] = key != "Projectiles" && pfx == "%" ? val / 100f : val;
                                     }
                                 }
                             }
@@ -511,9 +513,9 @@ namespace ModernStatsHUD.Stats
                                 // The "Custom_" prefix is what GetCustomStatLabel strips and what
                                 // FormatDeltaBadge checks for to return the cached badge.
                                 string deltaKey = "Custom_" + statName;
-                                // An amount that is missing or cannot be parsed counts as 1, so
-                                // the stat still appears in the deltas.
-                                float val = 1f;
+                                // An amount that is missing or cannot be parsed counts as 1 (or
+                                // -1 for a negative stat), so the stat still appears in the deltas.
+                                float val = stat.positive ? 1f : -1f;
                                 if (ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float parsed, out _))
                                 {
                                     val = parsed;
@@ -526,9 +528,9 @@ namespace ModernStatsHUD.Stats
                                 // Accumulate formatted custom preview label with signed badge (colored based on sign)
                                 string sign = stat.positive ? "#22C55E" : "#EF4444";
                                 string displayAmount = !string.IsNullOrEmpty(amountStr) ? amountStr : (stat.positive ? "+1" : "-1");
-                                // A plus sign is added only when the parsed value is positive and
-                                // the text has no sign; text that failed to parse still gets "+"
-                                // because its value defaults to 1.
+                                // A plus sign is added only when the value is positive and the
+                                // text has no sign; text that failed to parse on a positive stat
+                                // still gets "+" because its value defaults to 1.
                                 if (!displayAmount.StartsWith("+") && !displayAmount.StartsWith("-") && val > 0)
                                 {
                                     displayAmount = "+" + displayAmount;
