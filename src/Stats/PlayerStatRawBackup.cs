@@ -152,6 +152,7 @@ namespace ModernStatsHUD.Stats
             }
 
             if (data.healthHandler != null) data.healthHandler.regeneration = _regeneration;
+            else if (data.stats != null) data.stats.regen = _regeneration;
         }
     }
 }
