@@ -486,9 +486,11 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("health") || sLower == "hp" || sLower == "max hp")
                                 {
-                                    if (!deltas.ContainsKey("Health") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    // "Health regen" is regeneration per second, not max health.
+                                    string key = sLower.Contains("regen") ? "Regen" : "Health";
+                                    if (!deltas.ContainsKey(key) && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
-                                        deltas["Health"] = pfx == "%" ? origMaxHP * (val / 100f) : val;
+                                        deltas[key] = pfx == "%" && key == "Health" ? origMaxHP * (val / 100f) : val;
                                     }
                                 }
                                 else if (sLower.Contains("bounce") || sLower.Contains("reflect"))

@@ -108,7 +108,7 @@ namespace ModernStatsHUD.Tests
         public void CardPickPreview_BadgesTheHoveredCardsChangesOnThePickersRows()
         {
             Player local = Host.Match();
-            CardInfo hovered = Host.Card("Glass Cannon", ("Lifesteal Aura", "+10%"), ("Bullet speed", "+50%"), ("Bullet slow", "+25%"));
+            CardInfo hovered = Host.Card("Glass Cannon", ("Lifesteal Aura", "+10%"), ("Bullet speed", "+50%"), ("Bullet slow", "+25%"), ("Health regen", "+5"));
             Gun cardGun = hovered.gameObject.AddComponent<Gun>();
             cardGun.damage = 2f;
             cardGun.unblockable = true;
@@ -127,6 +127,7 @@ namespace ModernStatsHUD.Tests
             Assert.Contains("Lifesteal Aura | - (+10%)", text);
             Assert.Contains("Bullet SPD | 1.00x (+50%)", text);
             Assert.Contains("Slow | - (+25%)", text);
+            Assert.Contains("HP Regen | 0.0/s (+5.0/s)", text);
             Assert.DoesNotContain("Bullets | 1 (", text);
             Assert.Equal(1f, local.data.weaponHandler.gun.damage);
             Assert.False(local.data.weaponHandler.gun.unblockable);
