@@ -549,10 +549,7 @@ namespace ModernStatsHUD
                             foreach (object ci in remoteCards)
                             {
                                 GameObject cardGo = ci as GameObject;
-                                // The second null test goes through UnityEngine.Object's
-                                // overloaded operator, so a destroyed card whose managed wrapper
-                                // still exists is skipped rather than touched.
-                                if (cardGo != null && cardGo != null)
+                                if (cardGo != null)
                                 {
                                     CardVisuals vis = cardGo.GetComponentInChildren<CardVisuals>(true);
                                     if (vis != null)
@@ -594,7 +591,7 @@ namespace ModernStatsHUD
                     if (rawSelected != null)
                     {
                         GameObject selectedGo = rawSelected as GameObject;
-                        if (selectedGo != null && selectedGo != null)
+                        if (selectedGo != null)
                         {
                             CardInfo result = selectedGo.GetComponent<CardInfo>() ?? selectedGo.GetComponentInChildren<CardInfo>();
                             if (result != null) return result;
@@ -602,11 +599,10 @@ namespace ModernStatsHUD
                         else
                         {
                             CardInfo ci = rawSelected as CardInfo;
-                            if (ci != null && ci != null)
+                            if (ci != null)
                                 return ci;
-                            else if (rawSelected is int)
+                            else if (rawSelected is int idx)
                             {
-                                int idx = (int)rawSelected;
                                 // A negative index means nothing is selected, and an index at or
                                 // past the list length is ignored rather than thrown on.
                                 if (idx >= 0 && _spawnedCardsField != null)
@@ -615,7 +611,7 @@ namespace ModernStatsHUD
                                     if (spCards != null && idx < spCards.Count)
                                     {
                                         GameObject cardGo = spCards[idx];
-                                        if (cardGo != null && cardGo != null)
+                                        if (cardGo != null)
                                         {
                                             CardInfo result = cardGo.GetComponent<CardInfo>() ?? cardGo.GetComponentInChildren<CardInfo>();
                                             if (result != null) return result;
@@ -638,7 +634,7 @@ namespace ModernStatsHUD
                         foreach (object obj in spawned)
                         {
                             GameObject cardGo = obj as GameObject;
-                            if (cardGo != null && cardGo != null)
+                            if (cardGo != null)
                             {
                                 CardVisuals vis = cardGo.GetComponentInChildren<CardVisuals>(true);
                                 if (vis != null)
