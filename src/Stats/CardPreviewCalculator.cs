@@ -195,7 +195,7 @@ namespace ModernStatsHUD.Stats
 
             // Resolve the same way card application does so preview/description
             // cannot show one generated card while applying another.
-            card = ModernStatsHUD.Integrations.ModIntegrations.ResolveEffectiveCard(card) ?? card;
+            card = ModIntegrations.ResolveEffectiveCard(card) ?? card;
             // The cache is cleared before the try, so a failed preview leaves no badges from the
             // previous card behind.
             lock (_syncLock)
@@ -230,7 +230,7 @@ namespace ModernStatsHUD.Stats
                 int origRespawns = origStats != null ? origStats.respawns : 0;
                 float origDmg = PlayerStatsReader.ComputeDamage(origGun);
                 float origAtkRate = origGun != null ? origGun.attackSpeed * origGun.attackSpeedMultiplier : 0.3f;
-                int origAmmo_cap = origAmmo != null ? origAmmo.maxAmmo : 3;
+                int origAmmoCap = origAmmo != null ? origAmmo.maxAmmo : 3;
                 float origReload = origAmmo != null ? (origAmmo.reloadTime + origAmmo.reloadTimeAdd) * origAmmo.reloadTimeMultiplier : 1.5f;
                 int origProjCount = origGun != null ? origGun.numberOfProjectiles : 1;
                 int origBounces = origGun != null ? origGun.reflects + origGun.smartBounce + origGun.randomBounces : 0;
@@ -320,7 +320,7 @@ namespace ModernStatsHUD.Stats
                 int modRespawns = origStats != null ? origStats.respawns : 0;
                 float modDmg = PlayerStatsReader.ComputeDamage(origGun);
                 float modAtkRate = origGun != null ? origGun.attackSpeed * origGun.attackSpeedMultiplier : 0.3f;
-                int modAmmo_cap = origAmmo != null ? origAmmo.maxAmmo : 3;
+                int modAmmoCap = origAmmo != null ? origAmmo.maxAmmo : 3;
                 float modReload = origAmmo != null ? (origAmmo.reloadTime + origAmmo.reloadTimeAdd) * origAmmo.reloadTimeMultiplier : 1.5f;
                 int modProjCount = origGun != null ? origGun.numberOfProjectiles : 1;
                 int modBounces = origGun != null ? origGun.reflects + origGun.smartBounce + origGun.randomBounces : 0;
@@ -358,7 +358,7 @@ namespace ModernStatsHUD.Stats
                 if (Math.Abs(dmg) > 0.05f) deltas["Damage"] = dmg;
                 float atkRate = modAtkRate - origAtkRate;
                 if (Math.Abs(atkRate) > 0.005f) deltas["AttackSPD"] = atkRate;
-                int ammo = modAmmo_cap - origAmmo_cap;
+                int ammo = modAmmoCap - origAmmoCap;
                 if (ammo != 0) deltas["Ammo"] = ammo;
                 float reload = modReload - origReload;
                 if (Math.Abs(reload) > 0.01f) deltas["Reload"] = reload;
@@ -424,7 +424,7 @@ namespace ModernStatsHUD.Stats
                             // Vanilla-named entries in cardStats only fill in a stat that
                             // component diffing left empty, so a measured change always wins over
                             // the card's text.
-                            if (ModernStatsHUD.Integrations.ModIntegrations.IsVanillaStatName(statName))
+                            if (ModIntegrations.IsVanillaStatName(statName))
                             {
                                 string sLower = statName.ToLowerInvariant();
                                 // The match order matters: a name containing both "block" and
@@ -432,7 +432,7 @@ namespace ModernStatsHUD.Stats
                                 // names speed or slow is read as that stat, not as Projectiles.
                                 if (sLower.Contains("block") && (sLower.Contains("cooldown") || sLower.Contains("cd") || sLower.Contains("recharge")))
                                 {
-                                    if (!deltas.ContainsKey("BlockCD") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("BlockCD") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         // A percent amount is scaled by the player's current
                                         // value. Example: "-25%" on a 4 s cooldown gives -1 s.
@@ -442,7 +442,7 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("damage") || sLower.Contains("dmg"))
                                 {
-                                    if (!deltas.ContainsKey("Damage") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("Damage") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         if (pfx == "%") deltas["Damage"] = origDmg * (val / 100f);
                                         else deltas["Damage"] = val;
@@ -450,7 +450,7 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("attack") || sLower.Contains("atk") || sLower.Contains("fire rate"))
                                 {
-                                    if (!deltas.ContainsKey("AttackSPD") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("AttackSPD") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         // Attack-speed text is negated, so a positive amount shows
                                         // as a shorter attack interval. Example: "+20%" on 0.3
@@ -461,7 +461,7 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("reload"))
                                 {
-                                    if (!deltas.ContainsKey("Reload") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("Reload") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         if (pfx == "%") deltas["Reload"] = origReload * (val / 100f);
                                         else deltas["Reload"] = val;
@@ -469,14 +469,14 @@ namespace ModernStatsHUD.Stats
                                 }
                                 else if (sLower.Contains("ammo"))
                                 {
-                                    if (!deltas.ContainsKey("Ammo") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("Ammo") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         deltas["Ammo"] = val;
                                     }
                                 }
                                 else if (sLower.Contains("movement") || sLower.Contains("move") || sLower == "speed")
                                 {
-                                    if (!deltas.ContainsKey("MoveSPD") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("MoveSPD") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         // Move speed stays a fraction because the badge multiplies
                                         // it by 100. Example: "+15%" becomes 0.15, which is shown
@@ -488,14 +488,14 @@ namespace ModernStatsHUD.Stats
                                 {
                                     // "Health regen" is regeneration per second, not max health.
                                     string key = sLower.Contains("regen") ? "Regen" : "Health";
-                                    if (!deltas.ContainsKey(key) && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey(key) && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         deltas[key] = pfx == "%" && key == "Health" ? origMaxHP * (val / 100f) : val;
                                     }
                                 }
                                 else if (sLower.Contains("bounce") || sLower.Contains("reflect"))
                                 {
-                                    if (!deltas.ContainsKey("Bounces") && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey("Bounces") && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         deltas["Bounces"] = val;
                                     }
@@ -504,7 +504,7 @@ namespace ModernStatsHUD.Stats
                                 {
                                     // Speed and slow stay fractions, as move speed does.
                                     string key = sLower.Contains("speed") || sLower.Contains("spd") ? "BulletSPD" : sLower.Contains("slow") ? "Slow" : "Projectiles";
-                                    if (!deltas.ContainsKey(key) && ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
+                                    if (!deltas.ContainsKey(key) && CustomStatAccumulator.TryParseAmount(amountStr, out float val, out string pfx))
                                     {
                                         deltas[key] = key != "Projectiles" && pfx == "%" ? val / 100f : val;
                                     }
@@ -518,7 +518,7 @@ namespace ModernStatsHUD.Stats
                                 // An amount that is missing or cannot be parsed counts as 1 (or
                                 // -1 for a negative stat), so the stat still appears in the deltas.
                                 float val = stat.positive ? 1f : -1f;
-                                if (ModernStatsHUD.Integrations.CustomStatAccumulator.TryParseAmount(amountStr, out float parsed, out _))
+                                if (CustomStatAccumulator.TryParseAmount(amountStr, out float parsed, out _))
                                 {
                                     val = parsed;
                                 }
@@ -528,7 +528,7 @@ namespace ModernStatsHUD.Stats
                                 deltas[deltaKey] = val;
 
                                 // Accumulate formatted custom preview label with signed badge (colored based on sign)
-                                string sign = stat.positive ? "#22C55E" : "#EF4444";
+                                string color = stat.positive ? "#22C55E" : "#EF4444";
                                 string displayAmount = !string.IsNullOrEmpty(amountStr) ? amountStr : (stat.positive ? "+1" : "-1");
                                 // A plus sign is added only when the value is positive and the
                                 // text has no sign; text that failed to parse on a positive stat
@@ -537,7 +537,7 @@ namespace ModernStatsHUD.Stats
                                 {
                                     displayAmount = "+" + displayAmount;
                                 }
-                                string badgeHtml = " <color=" + sign + "><b>(" + displayAmount + ")</b></color>";
+                                string badgeHtml = " <color=" + color + "><b>(" + displayAmount + ")</b></color>";
 
                                 // Badges and labels are only written under the lock because they
                                 // are read by other callers; each preview clears them first, so
@@ -586,9 +586,9 @@ namespace ModernStatsHUD.Stats
 
             // The plus sign follows the raw delta while the colour follows lowerIsBetter. Example:
             // BlockCD -0.5 shows as green "-0.50s" when lowerIsBetter is true.
-            bool visualIsBeneficial = delta > 0f;
-            string color = (lowerIsBetter ? !visualIsBeneficial : visualIsBeneficial) ? "#22C55E" : "#EF4444"; // green/red
-            string sign = visualIsBeneficial ? "+" : "";
+            bool increased = delta > 0f;
+            string color = (lowerIsBetter ? !increased : increased) ? "#22C55E" : "#EF4444"; // green/red
+            string sign = increased ? "+" : "";
 
             string display;
             switch (statKey)
