@@ -208,10 +208,9 @@ namespace ModernStatsHUD.Stats
             int currAmmo = maxAmmo;
             if (ammo != null)
             {
-                FieldInfo curAmmoField = typeof(GunAmmo).GetField("currentAmmo", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                if (curAmmoField != null)
+                if (_curAmmoField != null)
                 {
-                    try { currAmmo = (int)curAmmoField.GetValue(ammo); } catch { }
+                    try { currAmmo = (int)_curAmmoField.GetValue(ammo); } catch { }
                 }
             }
             // Only max ammo is compared with the baseline, so spending bullets never marks the

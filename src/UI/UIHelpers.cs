@@ -183,7 +183,6 @@ namespace ModernStatsHUD.UI
                 _ => "#94A3B8"
             };
 
-            string labelHex = catColorHex;
             string label = entry.Label ?? string.Empty;
             string valueStr = entry.ValueString ?? string.Empty;
             string badge = deltaBadge ?? string.Empty;
@@ -191,7 +190,7 @@ namespace ModernStatsHUD.UI
             // Calculate character capacities
             float safeWidth = Mathf.Max(180f, availableWidth - 28f);
             float charWidth = Mathf.Max(6.0f, fontSize * 0.52f);
-            int line = Mathf.FloorToInt(safeWidth / charWidth);
+            int charsPerLine = Mathf.FloorToInt(safeWidth / charWidth);
 
             // Only the visible badge text counts toward width, plus one separating space when a
             // badge exists.
@@ -200,25 +199,25 @@ namespace ModernStatsHUD.UI
             int labelLen = label.Length;
 
             // Layout Level 1: Side-by-side if label + value fit in half width
-            int slotRight = Mathf.FloorToInt(line * 0.50f);
-            int maxLeftForRight = line - slotRight - 1;
+            int slotRight = Mathf.FloorToInt(charsPerLine * 0.50f);
+            int maxLeftForRight = charsPerLine - slotRight - 1;
 
             if (labelLen <= slotRight && valueWithBadgeLen <= maxLeftForRight)
             {
-                return $"<color={labelHex}><b>{label}</b></color><pos=52%><color=#F8FAFC><b>{valueStr}</b></color>{badge}</pos>";
+                return $"<color={catColorHex}><b>{label}</b></color><pos=52%><color=#F8FAFC><b>{valueStr}</b></color>{badge}</pos>";
             }
 
             // Layout Level 2: Side-by-side if label + value fit in 63% width
-            int slotRight2 = Mathf.FloorToInt(line * 0.63f);
-            int maxLeftForRight2 = line - slotRight2 - 1;
+            int slotRight2 = Mathf.FloorToInt(charsPerLine * 0.63f);
+            int maxLeftForRight2 = charsPerLine - slotRight2 - 1;
 
             if (labelLen <= slotRight2 && valueWithBadgeLen <= maxLeftForRight2)
             {
-                return $"<color={labelHex}><b>{label}</b></color><pos=65%><color=#F8FAFC><b>{valueStr}</b></color>{badge}</pos>";
+                return $"<color={catColorHex}><b>{label}</b></color><pos=65%><color=#F8FAFC><b>{valueStr}</b></color>{badge}</pos>";
             }
 
             // Layout Level 3: Two rows
-            return $"<color={labelHex}><b>{label}</b></color>\n  <color=#38BDF8>></color> <color=#F8FAFC><b>{valueStr}</b></color>{badge}";
+            return $"<color={catColorHex}><b>{label}</b></color>\n  <color=#38BDF8>></color> <color=#F8FAFC><b>{valueStr}</b></color>{badge}";
         }
     }
 }
