@@ -365,7 +365,7 @@ namespace ModernStatsHUD.Integrations
             Initialize();
 
             var gun = player.data.weaponHandler != null ? player.data.weaponHandler.gun : null;
-            var envStats = player.data.stats;
+            var statModifiers = player.data.stats;
             var block = player.data.block;
 
             // 0. Resolve player cards
@@ -520,13 +520,13 @@ namespace ModernStatsHUD.Integrations
             }
 
             // 8. NullManager parameters (nulls, null count)
-            if (envStats != null)
+            if (statModifiers != null)
             {
                 if (_getNullsMethod != null)
                 {
                     try
                     {
-                        object valObj = _getNullsMethod.Invoke(null, new object[] { envStats });
+                        object valObj = _getNullsMethod.Invoke(null, new object[] { statModifiers });
                         if (valObj != null)
                         {
                             // Convert.ToSingle accepts any numeric return type. The 0.05 threshold

@@ -26,10 +26,9 @@ namespace ModernStatsHUD.UI
             // cfg whenever a value it shows changes.
             MenuHandler.CreateText(GetStatusCard(cfg), menu, out TextMeshProUGUI statusCardText, 20, false, new Color(0.95f, 0.95f, 1.00f), null, null, TextAlignmentOptions.Center);
 
-            // 2. Spacer
             AddSpacer(menu);
 
-            // 3. HUD Position on Screen
+            // HUD Position on Screen
             AddSectionTitle("HUD POSITION ON SCREEN", menu);
             // Maps each preset to its button's label so that UpdatePosButtons can restyle all four
             // after any click. Every entry must be added before the first UpdatePosButtons call,
@@ -74,7 +73,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 4. HUD Sizing & Dimensions
+            // HUD Sizing & Dimensions
             AddSectionTitle("HUD SIZING & DIMENSIONS", menu);
 
             // Scale is stored as a factor and shown as a percentage, so a scale of 1.25 reads
@@ -107,7 +106,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 5. Theme & Accent Colors
+            // Theme & Accent Colors
             AddSectionTitle("THEME & ACCENT COLORS", menu);
             var themeButtons = new Dictionary<AccentColorPreset, TextMeshProUGUI>();
             
@@ -154,7 +153,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 6. Display Behavior & Previews
+            // Display Behavior & Previews
             AddSectionTitle("DISPLAY BEHAVIOR & PREVIEWS", menu);
 
             // EnableHUD is shown on the status card as ENABLED/DISABLED, so this toggle also
@@ -197,7 +196,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 7. Tab Overlay Scoreboard
+            // Tab Overlay Scoreboard
             AddSectionTitle("TAB OVERLAY (OTHER PLAYERS SCOREBOARD)", menu);
             
             AddToggle("Enable Tab Overlay Scoreboard", cfg.EnableTabOverlay.Value, menu, val => { 
@@ -228,7 +227,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 8. Integrations
+            // Integrations
             AddSectionTitle("INTEGRATIONS & COMPATIBILITY", menu);
 
             // Whether each add-on is loaded is read once, when the menu is built. The text does
@@ -251,7 +250,7 @@ namespace ModernStatsHUD.UI
 
             AddSpacer(menu);
 
-            // 9. Reset Actions
+            // Reset Actions
             AddSectionTitle("ACTIONS", menu);
 
             // Resetting changes the stored position and theme, so both button groups and the
@@ -357,7 +356,7 @@ namespace ModernStatsHUD.UI
             string hudStatus = cfg.EnableHUD.Value ? "<color=#10B981>ENABLED</color>" : "<color=#EF4444>DISABLED</color>";
             string pos = cfg.Position.Value.ToString().ToUpper();
             string theme = cfg.AccentPreset.Value.ToString().ToUpper();
-            string integration = ModIntegrations.IsTooMuchHudLoaded ? $"<color=#10B981>TooMuchHUD: Active</color>" : "<color=#94A3B8>TooMuchHUD: Standalone</color>";
+            string integration = ModIntegrations.IsTooMuchHudLoaded ? "<color=#10B981>TooMuchHUD: Active</color>" : "<color=#94A3B8>TooMuchHUD: Standalone</color>";
 
             return $"<color=#64748B>====================================================</color>\n" +
                    $"HUD: {hudStatus}  |  Toggle Key: <b>[{cfg.ToggleKey.Value}]</b>  |  Tab Overlay: <b>[{cfg.TabOverlayKey.Value}]</b>\n" +
