@@ -205,14 +205,7 @@ namespace ModernStatsHUD.Stats
             // baseline of 3.
             int maxAmmo = ammo != null ? ammo.maxAmmo : (gun != null ? gun.ammo : 3);
             // Without a readable GunAmmo the magazine is shown as full.
-            int currAmmo = maxAmmo;
-            if (ammo != null)
-            {
-                if (_curAmmoField != null)
-                {
-                    try { currAmmo = (int)_curAmmoField.GetValue(ammo); } catch { }
-                }
-            }
+            int currAmmo = GetCurrentAmmo(ammo, maxAmmo);
             // Only max ammo is compared with the baseline, so spending bullets never marks the
             // entry as modified.
             stats.Add(new StatEntry(
